@@ -1,0 +1,6 @@
+namespace AVCue.Core.Cues;
+
+public interface IDisplayCue
+{
+    List<string> DisplayIds { get; }
+}

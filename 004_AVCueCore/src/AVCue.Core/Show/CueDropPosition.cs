@@ -1,0 +1,8 @@
+namespace AVCue.Core.Show;
+
+public enum CueDropPosition
+{
+    Before,
+    After,
+    Inside
+}

@@ -1,0 +1,8 @@
+namespace AVCue.Core.Video;
+
+public interface IDisplayCatalog
+{
+    IReadOnlyList<DisplayInfo> Displays { get; }
+
+    void Refresh();
+}
