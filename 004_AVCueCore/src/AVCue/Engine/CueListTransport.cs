@@ -1033,7 +1033,7 @@ public sealed class CueListTransport : IDisposable
             }
             if (generation != _generation) return;
             if (HasPendingGoto()) break;
-            if (index < cues.Count && batch[^1].ContinueMode == ContinueMode.Follow)
+            if (index < cues.Count && batch[^1].ContinueMode == ContinueMode.Manual)
             {
                 await PauseGroupAsync(generation, ct).ConfigureAwait(false);
                 if (generation != _generation) break;
