@@ -51,7 +51,7 @@ public sealed class CueMediaSource(AudioOutputRouter audio, IVideoOutputRouter v
             return hint;
         }
 
-        return cue.Transition == CueTransition.Crossfade ? cue.TransitionDuration : TimeSpan.Zero;
+        return cue.Transition == CueTransition.CrossFade ? cue.TransitionDuration : TimeSpan.Zero;
     }
 
     private IMediaSession OpenVideo(VideoCue cue, TimeSpan crossFadeHint, bool isOverride)
@@ -171,7 +171,7 @@ public sealed class CueMediaSource(AudioOutputRouter audio, IVideoOutputRouter v
             decoder.Dispose();
             decoder = null;
 
-            var scaling = cue.Scaling == ImageScaling.Fill ? VideoScalingMode.Fill : VideoScalingMode.Fit;
+            var scaling = cue.Scaling == ImageScaling.Crop ? VideoScalingMode.Crop : VideoScalingMode.Fit;
             return new ImageCueSession(
                 frame,
                 sessions.ToArray(),

@@ -236,7 +236,6 @@ public partial class CartWindow : Window
         var point = Mouse.GetPosition(OverridesList);
         if (FindContainerAt(point) != null)
         {
-            e.Handled = true;
             return;
         }
         _overrideInsertIndex = GetInsertionIndex(point);

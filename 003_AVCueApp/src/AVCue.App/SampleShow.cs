@@ -45,7 +45,7 @@ internal static class SampleShow
                 Number = "10",
                 Name = "Pre-show hold",
                 Duration = TimeSpan.FromSeconds(1),
-                ContinueMode = ContinueMode.AutoContinue,
+                ContinueMode = ContinueMode.Auto,
                 Notes = "Auto-continues into the walk-in to demonstrate the chain.",
             },
 
@@ -72,7 +72,7 @@ internal static class SampleShow
             {
                 Number = "30",
                 Name = "Opening sequence",
-                ContinueMode = ContinueMode.AutoContinue,
+                ContinueMode = ContinueMode.Auto,
                 Children =
                 {
                     new WaitCue
@@ -80,7 +80,7 @@ internal static class SampleShow
                         Number = "30.1",
                         Name = "Sting",
                         Duration = TimeSpan.FromSeconds(1),
-                        ContinueMode = ContinueMode.AutoContinue,
+                        ContinueMode = ContinueMode.Auto,
                     },
                     new WaitCue
                     {

@@ -373,7 +373,7 @@ public partial class MainWindow : Window
             case nameof(CueRowViewModel.Name): field = CueSortField.Name; return true;
             case nameof(CueRowViewModel.PreWaitSeconds): field = CueSortField.PreWait; return true;
             case nameof(CueRowViewModel.PostWaitSeconds): field = CueSortField.PostWait; return true;
-            case "ContinueMode": field = CueSortField.ContinueMode; return true;
+            case "ContinueMode": field = CueSortField.Continue; return true;
             default: field = default; return false;
         }
     }
@@ -717,7 +717,7 @@ public partial class MainWindow : Window
 
             // Into a group: draw the line below its last visible child, or below the group
             // row itself when it is collapsed or empty.
-            if (position == CueDropPosition.OverGroup && target.IsGroup)
+            if (position == CueDropPosition.Inside && target.IsGroup)
             {
                 int targetIndex = viewModel.Cues.IndexOf(target);
                 int lastChild = targetIndex;
@@ -792,7 +792,7 @@ public partial class MainWindow : Window
         {
             position = y < height * 0.25
                 ? CueDropPosition.Before
-                : y > height * 0.75 ? CueDropPosition.After : CueDropPosition.OverGroup;
+                : y > height * 0.75 ? CueDropPosition.After : CueDropPosition.Inside;
         }
         else
         {

@@ -527,7 +527,7 @@ public sealed class D3D11SwapChain : IDisposable
 
         int rotated = rotation is 90 or 270 ? frameHeight : frameWidth;
         int rotatedHeight = rotation is 90 or 270 ? frameWidth : frameHeight;
-        double scale = scalingMode == VideoScalingMode.Fill
+        double scale = scalingMode == VideoScalingMode.Crop
             ? Math.Max(_width / (double)rotated, _height / (double)rotatedHeight)
             : Math.Min(_width / (double)rotated, _height / (double)rotatedHeight);
         float drawWidth = (float)(rotated * scale);

@@ -68,7 +68,7 @@ internal sealed unsafe class FfmpegVideoDecoder : IDisposable
                 "Allocating the video frame buffer");
             _scaler = ffmpeg.sws_getContext(Width, Height, _stream.PixelFormat,
                 Width, Height, AVPixelFormat.AV_PIX_FMT_BGRA,
-                (int)SwsFlags.SWS_BILINEAR, null, null, null);
+                ffmpeg.SWS_BILINEAR, null, null, null);
             if (_scaler == null)
                 throw new InvalidOperationException(
                     $"FFmpeg cannot convert the video in '{Path.GetFileName(filePath)}' to BGRA.");

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Windows;
-using AVCue.App.Dialogs;
 using AVCue.Core.Cues;
 using AVCue.Core.Video;
 using AVCue.Media.Audio;
@@ -1065,10 +1064,10 @@ public sealed class CueRowViewModel : ObservableObject
         VideoCue { HoldLastFrame: true } or ImageCue { HoldUntilNextGo: true } => "Holding",
 
         AudioCue or VideoCue or ImageCue =>
-            Model.ContinueMode == ContinueMode.AutoContinue ? "Next" : "Black",
+            Model.ContinueMode == ContinueMode.Auto ? "Next" : "Black",
 
         WaitCue or GroupCue or VolumeCue =>
-            Model.ContinueMode == ContinueMode.AutoContinue ? "Next" : string.Empty,
+            Model.ContinueMode == ContinueMode.Auto ? "Next" : string.Empty,
 
         _ => string.Empty
     };
@@ -1734,25 +1733,25 @@ public sealed class CueRowViewModel : ObservableObject
 
     public static IReadOnlyList<TransitionChoice> AllTransitions { get; } =
     [
-        new(CueTransition.Cut, "Hard cut"),
+        new(CueTransition.HardCut, "Hard cut"),
         new(CueTransition.FadeOutIn, "Fade out/in"),
         new(CueTransition.CrossFade, "Cross-fade")
     ];
 
     public static IReadOnlyList<TransitionChoice> AllAudioPictureTransitions { get; } =
     [
-        new(CueTransition.Cut, "Hard cut"),
+        new(CueTransition.HardCut, "Hard cut"),
         new(CueTransition.FadeOutIn, "Fade out/in"),
         new(CueTransition.CrossFade, "Cross-fade"),
-        new(CueTransition.Leave, "Leave playing")
+        new(CueTransition.LeavePlaying, "Leave playing")
     ];
 
     public static IReadOnlyList<AudioTransitionChoice> AllAudioTransitions { get; } =
     [
-        new(AudioTransition.SameAsCue, "Same as picture"),
+        new(AudioTransition.FollowPicture, "Same as picture"),
         new(AudioTransition.CrossFade, "Cross-fade"),
-        new(AudioTransition.Cut, "Hard cut"),
-        new(AudioTransition.Leave, "Leave playing")
+        new(AudioTransition.HardCut, "Hard cut"),
+        new(AudioTransition.LeavePlaying, "Leave playing")
     ];
 
     public static IReadOnlyList<string> AllVideoEndModes { get; } =

@@ -450,7 +450,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         CueState.PreWait => "PRE-WAIT",
         CueState.Running => "RUNNING",
         CueState.PostWait => "POST-WAIT",
-        CueState.Waiting => "WAITING",
+        CueState.Paused => "WAITING",
         CueState.Failed => "FAILED",
         _ => _transport.State.ToString().ToUpperInvariant()
     };
@@ -727,6 +727,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private void OnTransportPlayheadMoved(object sender, Cue next)
     {
+        if (!_dispatcher.CheckAccess())
+        {
+            _dispatcher.BeginInvoke(() => OnTransportPlayheadMoved(sender, next));
+            return;
+        }
+
         if (next is null || !_rowCache.TryGetValue(next.Id, out var row))
         {
             return;
@@ -1181,7 +1187,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             }
         }
 
-        if (_transport.State == CueState.Waiting && cue is not null)
+        if (_transport.State == CueState.Paused && cue is not null)
         {
             _pausedGroupCue = cue;
             if (_rowCache.TryGetValue(cue.Id, out var row))
@@ -2366,7 +2372,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         var honourSelection = _highlightPinned;
         _highlightPinned = false;
-        if (_transport.State == CueState.Waiting && (!honourSelection ||
+        if (_transport.State == CueState.Paused && (!honourSelection ||
             SelectedCue is null || ReferenceEquals(SelectedCue.Model, _transport.CurrentCue)))
         {
             _transport.Go();
@@ -2393,7 +2399,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             if (honourSelection)
             {
                 ResetTimersForRestart(selected);
-                _transport.GoTo(selected, startNow: true);
+                _transport.GoTo(selected, restart: true);
             }
             else
             {
@@ -2404,7 +2410,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
 
         ResetTimersForRestart(selected);
-        _transport.GoTo(selected, startNow: false);
+        _transport.GoTo(selected, restart: false);
     }
 
     private void Panic()

@@ -2,7 +2,6 @@ using AVCue.Core.Engine;
 using AVCue.Media;
 using AVCue.Core.Cues;
 using AVCue.Core.Show;
-using AVCue.Core.Triggers;
 
 namespace AVCue.App.ViewModels;
 

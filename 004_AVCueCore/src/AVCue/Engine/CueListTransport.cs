@@ -1188,7 +1188,7 @@ public sealed class CueListTransport : IDisposable
         }
         finally
         {
-            if (tracked) { lock (_sync) { _sessions.Remove(session); _sessionsByCue.Remove(cue); } }
+            if (tracked) { lock (_sync) { _sessions.Remove(session); if (ReferenceEquals(_sessionsByCue.GetValueOrDefault(cue), session)) _sessionsByCue.Remove(cue); } }
             await session.DisposeAsync().ConfigureAwait(false);
         }
     }

@@ -1,0 +1,56 @@
+using System.Net;
+using AVCue.Infrastructure.Registration;
+using AVCue.Infrastructure.Settings;
+
+namespace AVCue.Tests.Infrastructure;
+
+public class RegistrationServiceTests : IDisposable
+{
+    private readonly string _settingsFile = Path.Combine(Path.GetTempPath(), $"avcue-settings-{Guid.NewGuid():n}.json");
+    private readonly AppSettings _settings = new();
+
+    public void Dispose() => File.Delete(_settingsFile);
+
+    private RegistrationService Service(FakeHttpHandler handler)
+        => new(new AppSettingsStore(_settingsFile), _settings, new HttpClient(handler));
+
+    [Fact]
+    public async Task Malformed_key_is_refused_without_asking_the_server()
+    {
+        var handler = new FakeHttpHandler(_ => throw new InvalidOperationException("no request expected"));
+
+        var result = await Service(handler).ActivateAsync("AVCU-1234");
+
+        Assert.False(result.Succeeded);
+        Assert.Empty(handler.Requests);
+    }
+
+    [Fact]
+    public async Task Refused_activation_leaves_the_app_unlicensed()
+    {
+        var handler = new FakeHttpHandler(_ => FakeHttpHandler.Json("""{"ok":false,"message":"Unknown key."}""", HttpStatusCode.NotFound));
+        var service = Service(handler);
+
+        var result = await service.ActivateAsync("avcu-abcd-1234-wxyz");
+
+        Assert.EndsWith("/api/licences/activate", handler.Requests.Single().RequestUri!.AbsolutePath);
+        Assert.Equal(("Unknown key.", false, false), (result.Message, result.Succeeded, result.IsTransient));
+        Assert.False(service.IsLicenced);
+        Assert.Null(_settings.RegistrationKey);
+    }
+
+    [Fact]
+    public async Task Unreachable_server_is_transient_and_keeps_the_stored_licence()
+    {
+        _settings.RegistrationKey = "AVCU-ABCD-1234-WXYZ";
+        _settings.RegistrationIsLicenced = true;
+        var service = Service(new FakeHttpHandler(_ => throw new HttpRequestException("unreachable")));
+
+        var result = await service.RefreshAsync();
+
+        Assert.True(result.IsTransient);
+        Assert.False(result.Succeeded);
+        Assert.True(service.IsLicenced);
+        Assert.True(new AppSettingsStore(_settingsFile).Load().RegistrationLastErrorIsTransient);
+    }
+}
