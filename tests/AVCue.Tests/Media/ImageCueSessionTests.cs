@@ -10,17 +10,20 @@ public sealed class ImageCueSessionTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
     private readonly FakeOutput _output = new();
+    private readonly ManualTime _time = new();
 
     [Fact]
-    public async Task FadeInRisesToFullOpacity()
+    public async Task FadeInRisesWithTheTimeSinceTheGateReleased()
     {
-        var (session, play) = await StartAsync(TimeSpan.FromMilliseconds(300));
+        var (session, play) = await StartAsync(TimeSpan.FromSeconds(1));
 
-        await Poll.Until(() => _output.Opacities.Contains(1f));
+        foreach (var (at, expected) in new[] { (0, 0f), (500, 0.5f), (1000, 1f) })
+        {
+            _time.Now = TimeSpan.FromMilliseconds(at).Ticks;
+            await Poll.Until(() => _output.Opacities.Contains(expected));
+        }
 
         float[] seen = [.. _output.Opacities];
-        Assert.True(seen[0] < 0.5f);
-        Assert.Contains(seen, opacity => opacity is > 0.1f and < 0.9f);
         Assert.Equal(seen.Order(), seen);
         session.PanicStop();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => play.WaitAsync(Timeout));
@@ -63,8 +66,16 @@ public sealed class ImageCueSessionTests
     {
         var session = new ImageCueSession(new VideoFrame(new byte[4], 1, 1, TimeSpan.Zero), [_output],
             duration: null, VideoScalingMode.Fit, fadeIn);
-        await session.PrimeAsync(new CueStartGate(1), CancellationToken.None);
+        await session.PrimeAsync(new CueStartGate(1, _time), CancellationToken.None);
         return (session, session.PlayAsync(CancellationToken.None));
+    }
+
+    /// <summary>The gate's clock, moved by hand.</summary>
+    private sealed class ManualTime : TimeProvider
+    {
+        public long Now;
+        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
+        public override long GetTimestamp() => Volatile.Read(ref Now);
     }
 
     /// <summary>Stands in for a display: records every opacity the session sets.</summary>
