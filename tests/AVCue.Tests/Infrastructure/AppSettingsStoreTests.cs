@@ -5,7 +5,7 @@ namespace AVCue.Tests.Infrastructure;
 public class AppSettingsStoreTests : TempFolderTest
 {
     [Fact]
-    public void Saved_settings_load_back_with_every_value()
+    public void SavedSettingsLoadBackWithEveryValue()
     {
         var path = Path.Combine(Folder, "new folder", "settings.json");
         AppSettings settings = new()
@@ -37,7 +37,7 @@ public class AppSettingsStoreTests : TempFolderTest
     [InlineData(null)]
     [InlineData("{ not json")]
     [InlineData("{}")]
-    public void Missing_corrupt_or_keyless_file_loads_defaults(string? content)
+    public void MissingCorruptOrKeylessFileLoadsDefaults(string? content)
     {
         var path = Path.Combine(Folder, "settings.json");
         if (content != null) File.WriteAllText(path, content);

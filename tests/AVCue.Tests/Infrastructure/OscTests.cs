@@ -8,7 +8,7 @@ namespace AVCue.Tests.Infrastructure;
 public class OscCodecTests
 {
     [Fact]
-    public void Message_arguments_round_trip()
+    public void MessageArgumentsRoundTrip()
     {
         Assert.True(OscCodec.TryDecode(OscCodec.Encode("/cue/go", 7, 0.5f, "intro", null, true), out var messages));
 
@@ -18,7 +18,7 @@ public class OscCodecTests
     }
 
     [Fact]
-    public void Bundles_unpack_into_their_messages_including_nested_ones()
+    public void BundlesUnpackIntoTheirMessagesIncludingNestedOnes()
     {
         var packet = Bundle(OscCodec.Encode("/a", 1), Bundle(OscCodec.Encode("/b", "x")));
 
@@ -37,7 +37,7 @@ public class OscCodecTests
 
     [Theory]
     [MemberData(nameof(MalformedPackets))]
-    public void Malformed_packets_are_rejected(byte[] packet)
+    public void MalformedPacketsAreRejected(byte[] packet)
     {
         Assert.False(OscCodec.TryDecode(packet, out var messages));
         Assert.Empty(messages);
@@ -71,7 +71,7 @@ public class OscServerTests : IDisposable
     }
 
     [Fact]
-    public async Task Packet_sent_to_the_server_raises_MessageReceived()
+    public async Task PacketSentToTheServerRaisesMessageReceived()
     {
         var received = await SendGoAsync();
 
@@ -82,7 +82,7 @@ public class OscServerTests : IDisposable
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task Feedback_goes_to_the_sender_or_the_feedback_port(bool useFeedbackPort)
+    public async Task FeedbackGoesToTheSenderOrTheFeedbackPort(bool useFeedbackPort)
     {
         using UdpClient feedback = new(new IPEndPoint(IPAddress.Loopback, 0));
         _server.FeedbackPort = useFeedbackPort ? ((IPEndPoint)feedback.Client.LocalEndPoint!).Port : 0;

@@ -15,7 +15,7 @@ public class RegistrationServiceTests : IDisposable
         => new(new AppSettingsStore(_settingsFile), _settings, new HttpClient(handler));
 
     [Fact]
-    public async Task Malformed_key_is_refused_without_asking_the_server()
+    public async Task MalformedKeyIsRefusedWithoutAskingTheServer()
     {
         var handler = new FakeHttpHandler(_ => throw new InvalidOperationException("no request expected"));
 
@@ -26,7 +26,7 @@ public class RegistrationServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Refused_activation_leaves_the_app_unlicensed()
+    public async Task RefusedActivationLeavesTheAppUnlicensed()
     {
         var handler = new FakeHttpHandler(_ => FakeHttpHandler.Json("""{"ok":false,"message":"Unknown key."}""", HttpStatusCode.NotFound));
         var service = Service(handler);
@@ -40,7 +40,7 @@ public class RegistrationServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Unreachable_server_is_transient_and_keeps_the_stored_licence()
+    public async Task UnreachableServerIsTransientAndKeepsTheStoredLicence()
     {
         _settings.RegistrationKey = "AVCU-ABCD-1234-WXYZ";
         _settings.RegistrationIsLicenced = true;

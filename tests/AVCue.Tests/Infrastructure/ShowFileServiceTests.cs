@@ -11,7 +11,7 @@ public class ShowFileServiceTests : TempFolderTest
     private string ShowPath => Path.Combine(Folder, "show.avcue");
 
     [Fact]
-    public void Saved_show_loads_back_with_every_cue_type()
+    public void SavedShowLoadsBackWithEveryCueType()
     {
         var elsewhere = Path.Combine(Path.GetTempPath(), "avcue-elsewhere");
         Show show = new()
@@ -44,7 +44,7 @@ public class ShowFileServiceTests : TempFolderTest
     }
 
     [Fact]
-    public void Media_inside_the_show_folder_is_stored_relative_and_loaded_absolute()
+    public void MediaInsideTheShowFolderIsStoredRelativeAndLoadedAbsolute()
     {
         var media = Path.Combine(Folder, "media", "intro.wav");
         Show show = new() { CueLists = { new CueList { Cues = { new AudioCue { FilePath = media } } } } };
@@ -59,7 +59,7 @@ public class ShowFileServiceTests : TempFolderTest
     [Theory]
     [InlineData(ShowFileService.CurrentFormatVersion + 1, 1)]
     [InlineData(ShowFileService.CurrentFormatVersion, 0)]
-    public void Newer_format_or_no_cue_lists_is_refused(int formatVersion, int cueLists)
+    public void NewerFormatOrNoCueListsIsRefused(int formatVersion, int cueLists)
     {
         Show show = new() { FormatVersion = formatVersion, CueLists = Enumerable.Range(0, cueLists).Select(_ => new CueList()).ToList() };
         _files.Save(show, ShowPath);

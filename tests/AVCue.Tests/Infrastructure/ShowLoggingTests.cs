@@ -6,7 +6,7 @@ namespace AVCue.Tests.Infrastructure;
 public class ShowLoggingTests : TempFolderTest
 {
     [Fact]
-    public void Create_writes_a_line_with_its_exception_to_the_file()
+    public void CreateWritesALineWithItsExceptionToTheFile()
     {
         var path = Path.Combine(Folder, "Logs", "launch.log");
 

@@ -11,7 +11,7 @@ public class UpdateServiceTests
     [Theory]
     [InlineData("1.9", "1.13", UpdateCheckStatus.UpdateAvailable)]
     [InlineData("1.13", "1.13", UpdateCheckStatus.Current)]
-    public async Task Check_offers_the_servers_release_only_when_newer(string current, string latest, UpdateCheckStatus expected)
+    public async Task CheckOffersTheServersReleaseOnlyWhenNewer(string current, string latest, UpdateCheckStatus expected)
     {
         var handler = new FakeHttpHandler(_ => FakeHttpHandler.Json(
             $$"""{"version":"{{latest}}","url":"https://updates.example/AVCue-Setup-{{latest}}.exe","notes":"Fixes"}"""));
@@ -25,7 +25,7 @@ public class UpdateServiceTests
     }
 
     [Fact]
-    public async Task Check_reports_a_server_error_as_failed()
+    public async Task CheckReportsAServerErrorAsFailed()
     {
         var handler = new FakeHttpHandler(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError));
 
@@ -37,7 +37,7 @@ public class UpdateServiceTests
     }
 
     [Fact]
-    public async Task Download_writes_the_installer_file()
+    public async Task DownloadWritesTheInstallerFile()
     {
         byte[] installer = [1, 2, 3, 4];
         var name = $"AVCue-Setup-{Guid.NewGuid():n}.exe";
