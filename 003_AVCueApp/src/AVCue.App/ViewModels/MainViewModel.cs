@@ -249,9 +249,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     public bool IsLicenced => _registration.IsLicenced;
 
-    public int CueLimit => 10;
+    public int CueLimit => LicenceLimits.MaxUnlicencedCues;
 
-    public int OverrideLimit => 3;
+    public int OverrideLimit => LicenceLimits.MaxUnlicencedOverrides;
 
     public int CueCount => _cueList.CountAllCues();
 
