@@ -4,15 +4,14 @@ using AVCue.Infrastructure.Settings;
 
 namespace AVCue.Tests.Infrastructure;
 
-public class RegistrationServiceTests : IDisposable
+public class RegistrationServiceTests : TempFolderTest
 {
-    private readonly string _settingsFile = Path.Combine(Path.GetTempPath(), $"avcue-settings-{Guid.NewGuid():n}.json");
     private readonly AppSettings _settings = new();
 
-    public void Dispose() => File.Delete(_settingsFile);
+    private string SettingsFile => Path.Combine(Folder, "settings.json");
 
     private RegistrationService Service(FakeHttpHandler handler)
-        => new(new AppSettingsStore(_settingsFile), _settings, new HttpClient(handler));
+        => new(new AppSettingsStore(SettingsFile), _settings, new HttpClient(handler));
 
     [Fact]
     public async Task MalformedKeyIsRefusedWithoutAskingTheServer()
@@ -51,6 +50,6 @@ public class RegistrationServiceTests : IDisposable
         Assert.True(result.IsTransient);
         Assert.False(result.Succeeded);
         Assert.True(service.IsLicenced);
-        Assert.True(new AppSettingsStore(_settingsFile).Load().RegistrationLastErrorIsTransient);
+        Assert.True(new AppSettingsStore(SettingsFile).Load().RegistrationLastErrorIsTransient);
     }
 }
