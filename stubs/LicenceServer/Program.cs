@@ -28,7 +28,7 @@ app.MapPost("/api/licences/deactivate", () => Results.Json(
 
 app.MapGet("/api/updates/latest", (HttpRequest request) =>
 {
-    var newest = Installers().MaxBy(installer => installer.Version);
+    var newest = Installers().OrderByDescending(installer => installer.Version).FirstOrDefault();
     if (newest.Path is null)
     {
         return Results.Json(new { message = "No installer in " + folder }, statusCode: StatusCodes.Status404NotFound);
