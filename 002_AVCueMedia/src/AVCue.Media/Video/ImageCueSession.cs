@@ -49,20 +49,8 @@ internal sealed class ImageCueSession : IMediaSession
     public async Task FadeOutAsync(TimeSpan duration, CancellationToken cancellationToken)
     {
         if (Volatile.Read(ref _stopped) != 0) return;
-        if (_fade.StartFadeOut(duration) > TimeSpan.Zero)
-        {
-            try
-            {
-                while (true)
-                {
-                    var opacity = _fade.Opacity(TimeSpan.Zero);
-                    ApplyOpacity(opacity);
-                    if (opacity <= 0 || Volatile.Read(ref _preempted) != 0) break;
-                    await Task.Delay(VisualFade.FrameInterval, cancellationToken).ConfigureAwait(false);
-                }
-            }
-            catch (OperationCanceledException) { }
-        }
+        await _fade.FadeOutAsync(_outputs, duration, () => Volatile.Read(ref _preempted) != 0, cancellationToken)
+            .ConfigureAwait(false);
         PanicStop();
     }
 
@@ -124,19 +112,6 @@ internal sealed class ImageCueSession : IMediaSession
         PanicStop();
     }
 
-    private void ApplyOpacity(float opacity)
-    {
-        foreach (var output in _outputs)
-        {
-            try
-            {
-                output.Opacity = opacity;
-                output.Refresh();
-            }
-            catch (Exception) { }
-        }
-    }
-
     public void PanicStop()
     {
         if (Interlocked.Exchange(ref _stopped, 1) == 1) return;
@@ -149,20 +124,7 @@ internal sealed class ImageCueSession : IMediaSession
         bool deferUntilPresentThreadIdle =
             Volatile.Read(ref _stopped) == 0 && Volatile.Read(ref _preempted) == 0;
         PanicStop();
-        foreach (var output in _outputs)
-        {
-            try
-            {
-                output.Preempted -= OnOutputPreempted;
-                if (deferUntilPresentThreadIdle) output.DisposeDeferred();
-                else
-                {
-                    output.Clear();
-                    output.Dispose();
-                }
-            }
-            catch (Exception) { }
-        }
+        _outputs.Release(OnOutputPreempted, deferUntilPresentThreadIdle);
         _cancellation.Dispose();
         return ValueTask.CompletedTask;
     }

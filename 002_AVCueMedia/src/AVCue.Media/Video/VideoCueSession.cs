@@ -123,20 +123,8 @@ internal sealed class VideoCueSession : IMediaSession
     {
         if (Volatile.Read(ref _stopped) != 0) return;
         _audio?.FadeOut(duration);
-        if (_fade.StartFadeOut(duration) > TimeSpan.Zero)
-        {
-            try
-            {
-                while (true)
-                {
-                    var opacity = _fade.Opacity(TimeSpan.Zero);
-                    ApplyOpacity(opacity);
-                    if (opacity <= 0 || Volatile.Read(ref _preempted) != 0) break;
-                    await Task.Delay(VisualFade.FrameInterval, cancellationToken).ConfigureAwait(false);
-                }
-            }
-            catch (OperationCanceledException) { }
-        }
+        await _fade.FadeOutAsync(_outputs, duration, () => Volatile.Read(ref _preempted) != 0, cancellationToken)
+            .ConfigureAwait(false);
         PanicStop();
     }
 
@@ -205,7 +193,7 @@ internal sealed class VideoCueSession : IMediaSession
                 }
                 else if (opacity != applied)
                 {
-                    ApplyOpacity(opacity);
+                    _outputs.ApplyOpacity(opacity);
                 }
                 applied = opacity;
 
@@ -272,19 +260,6 @@ internal sealed class VideoCueSession : IMediaSession
         PanicStop();
     }
 
-    private void ApplyOpacity(float opacity)
-    {
-        foreach (var output in _outputs)
-        {
-            try
-            {
-                output.Opacity = opacity;
-                output.Refresh();
-            }
-            catch (Exception) { }
-        }
-    }
-
     public void PanicStop()
     {
         if (Interlocked.Exchange(ref _stopped, 1) == 1) return;
@@ -298,20 +273,7 @@ internal sealed class VideoCueSession : IMediaSession
         bool deferUntilPresentThreadIdle =
             Volatile.Read(ref _stopped) == 0 && Volatile.Read(ref _preempted) == 0;
         PanicStop();
-        foreach (var output in _outputs)
-        {
-            try
-            {
-                output.Preempted -= OnOutputPreempted;
-                if (deferUntilPresentThreadIdle) output.DisposeDeferred();
-                else
-                {
-                    output.Clear();
-                    output.Dispose();
-                }
-            }
-            catch (Exception) { }
-        }
+        _outputs.Release(OnOutputPreempted, deferUntilPresentThreadIdle);
         _cancellation.Dispose();
         _audio?.Dispose();
         _decoder.Dispose();

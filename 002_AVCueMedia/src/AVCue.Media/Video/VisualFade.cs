@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using AVCue.Core.Video;
 
 namespace AVCue.Media.Video;
 
@@ -74,6 +75,27 @@ internal sealed class VisualFade
             _fadeOutStarted = Stopwatch.GetTimestamp();
             return duration;
         }
+    }
+
+    /// <summary>
+    /// Starts a fade-out and redraws <paramref name="outputs"/> a frame at a time until the picture
+    /// is gone or <paramref name="preempted"/> tells that a newer cue took the outputs.
+    /// </summary>
+    public async Task FadeOutAsync(IVideoOutputSession[] outputs, TimeSpan duration, Func<bool> preempted,
+        CancellationToken cancellationToken)
+    {
+        if (StartFadeOut(duration) <= TimeSpan.Zero) return;
+        try
+        {
+            while (true)
+            {
+                var opacity = Opacity(TimeSpan.Zero);
+                outputs.ApplyOpacity(opacity);
+                if (opacity <= 0 || preempted()) break;
+                await Task.Delay(FrameInterval, cancellationToken).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) { }
     }
 
     private float FadingLevelLocked()
