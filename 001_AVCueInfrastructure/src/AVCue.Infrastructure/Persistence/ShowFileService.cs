@@ -62,20 +62,7 @@ public sealed class ShowFileService
             Show Portable = ShowJson.Clone( show );
             ShowMediaPaths.MakePortable( Portable, Folder );
 
-            string Json = ShowJson.Serialize( Portable );
-            string Temp = FullPath + ".tmp";
-            try
-            {
-                File.WriteAllText( Temp, Json, new System.Text.UTF8Encoding( encoderShouldEmitUTF8Identifier: false ) );
-                File.Move( Temp, FullPath, overwrite: true );
-            }
-            finally
-            {
-                if ( File.Exists( Temp ) )
-                {
-                    try { File.Delete( Temp ); } catch ( Exception ) { /* The original file is untouched either way. */ }
-                }
-            }
+            AtomicFile.WriteAllText( FullPath, ShowJson.Serialize( Portable ) );
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using AVCue.Infrastructure.Persistence;
 
 namespace AVCue.Infrastructure.Settings;
 
@@ -48,20 +49,7 @@ public sealed class AppSettingsStore
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
 
-            var json = JsonSerializer.Serialize(settings, JsonOptions);
-            var temp = _path + ".tmp";
-            try
-            {
-                File.WriteAllText(temp, json, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
-                File.Move(temp, _path, overwrite: true);
-            }
-            finally
-            {
-                if (File.Exists(temp))
-                {
-                    try { File.Delete(temp); } catch (Exception) { /* The original file is untouched either way. */ }
-                }
-            }
+            AtomicFile.WriteAllText(_path, JsonSerializer.Serialize(settings, JsonOptions));
         }
     }
 }
