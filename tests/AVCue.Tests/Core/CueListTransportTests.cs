@@ -63,9 +63,10 @@ public sealed class CueListTransportTests
     }
 
     [Theory]
-    [InlineData(false, 1)]
-    [InlineData(true, 0)]
-    public async Task PanicStopsEverythingAndResetAlsoRewinds(bool reset, int playhead)
+    [InlineData("panic", 1)]
+    [InlineData("reset", 0)]
+    [InlineData("dispose", 1)]
+    public async Task PanicStopsEverythingResetAlsoRewindsAndDisposePanics(string action, int playhead)
     {
         using var transport = Transport(Audio("1"), Audio("2"), Audio("3"));
         transport.Go();
@@ -74,7 +75,8 @@ public sealed class CueListTransportTests
         transport.Go();
         await Poll.Until(() => _media.Sessions is [_, { Playing: true }]);
 
-        if (reset) transport.Reset();
+        if (action == "reset") transport.Reset();
+        else if (action == "dispose") transport.Dispose();
         else transport.Panic();
 
         Assert.True(_media.Sessions[1].Stopped);

@@ -87,7 +87,7 @@ internal sealed unsafe class FfmpegVideoDecoder : IDisposable
     public int Height { get; }
     public TimeSpan Duration { get; }
     public Exception? Failure { get; private set; }
-    public bool CanSeek => !_disposed && !_frames.IsCompleted;
+    public bool CanSeek => !_disposed && !_frames.IsAddingCompleted;
 
     public void Start()
     {
@@ -104,7 +104,8 @@ internal sealed unsafe class FfmpegVideoDecoder : IDisposable
     {
         lock (_seekSync)
         {
-            if (_disposed || _frames.IsCompleted) return false;
+            // A finished pass has closed the queue for good, so a new worker could add nothing.
+            if (_disposed || _frames.IsAddingCompleted) return false;
             var target = position;
             if (target < TimeSpan.Zero) target = TimeSpan.Zero;
             if (_stream.Duration > TimeSpan.Zero && target > _stream.Duration)

@@ -38,7 +38,7 @@ public static class GpuCatalog
                     var info = new GpuAdapterInfo(
                         (long)d.Luid, d.Description, (long)d.DedicatedVideoMemory.Value.ToUInt64());
                     var identity = $"{d.VendorId:X4}:{d.DeviceId:X4}:{d.SubsystemId:X8}" +
-                                   $":{d.Revision:X2}:{d.Description}";
+                                   $":{d.Revision:X2}:{d.Description}:{info.Luid:X16}";
                     var count = CountOutputs(adapter);
                     if (!byIdentity.TryGetValue(identity, out var at))
                     {

@@ -27,6 +27,8 @@ internal static class UpdateLauncher
         // Poll tasklist until AV-Cue has exited before starting the installer.
         string source =
             "@echo off\r\n" +
+            "rem The script is UTF-8, so paths with non-ASCII letters read as written.\r\n" +
+            "chcp 65001 >nul\r\n" +
             "rem Wait for AV-Cue to exit so the installer can replace the executable.\r\n" +
             ":wait\r\n" +
             $"tasklist /fi \"imagename eq {batchImage}\" /nh | find /i \"{batchImage}\" >nul\r\n" +

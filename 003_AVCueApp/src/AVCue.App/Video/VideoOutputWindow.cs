@@ -507,6 +507,7 @@ internal sealed class VideoOutputWindow : IVideoOutput
         _host.EndCrossFade();
 
         if (_incoming is not null) _host.SetLayerOpacity(_incoming.Layer, 1f);
+        _incoming = null;
         ReleasePendingLayersLocked();
     }
 

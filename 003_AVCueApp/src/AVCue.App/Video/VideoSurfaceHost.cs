@@ -52,7 +52,8 @@ internal sealed class VideoSurfaceHost : HwndHost
     /// <summary>Builds the child window and swap chain if the HwndHost has not already done it.</summary>
     public void EnsureReady()
     {
-        if (_swapChain is null) _ = Handle;
+        // The HwndHost builds its child once its window has a source, so make sure that window has one.
+        if (_swapChain is null && Window.GetWindow(this) is { } window) new WindowInteropHelper(window).EnsureHandle();
     }
 
     protected override HandleRef BuildWindowCore(HandleRef hwndParent)

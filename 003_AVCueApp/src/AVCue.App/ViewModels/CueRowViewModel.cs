@@ -808,6 +808,7 @@ public sealed class CueRowViewModel : ObservableObject
 
             OnPropertyChanged();
             OnPropertyChanged(nameof(Details));
+            BeginDurationLoad();
             MarkEdited();
         }
     }
@@ -1046,6 +1047,7 @@ public sealed class CueRowViewModel : ObservableObject
                 OnPropertyChanged(nameof(VideoHoldLastFrame));
             }
             OnPropertyChanged(nameof(EndingText));
+            RecalculateContentDuration();
             MarkEdited();
         }
     }

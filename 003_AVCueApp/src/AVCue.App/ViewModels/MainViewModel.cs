@@ -1586,11 +1586,19 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         BuildRows();
     }
 
-    private void BuildCart()
+    private void BuildCart(bool keepPlaying = false)
     {
+        var previous = new Dictionary<Guid, CartItemViewModel>();
         foreach (var item in CartItems)
         {
-            item.Stop();
+            if (keepPlaying)
+            {
+                previous[item.Model.Id] = item;
+            }
+            else
+            {
+                item.Stop();
+            }
         }
 
         SelectedCartItem = null;
@@ -1598,6 +1606,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         foreach (var cue in _show.Cart)
         {
             var item = CreateCartItem(cue);
+            if (previous.TryGetValue(cue.Id, out var playing))
+            {
+                item.TakePlayback(playing);
+            }
+
             item.Slot = CartItems.Count + 1;
             CartItems.Add(item);
         }
@@ -1859,10 +1872,22 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             throw new InvalidOperationException("The show has no cue lists.");
         }
 
-        _transport.Changed -= OnTransportChanged;
-        _transport.PlayheadMoved -= OnTransportPlayheadMoved;
-        _transport.Dispose();
-        _cartPlayer.StopAll();
+        // Undo and redo restore the edit, not the playback: the running transport and overrides carry on.
+        if (clearHistory)
+        {
+            _transport.Changed -= OnTransportChanged;
+            _transport.PlayheadMoved -= OnTransportPlayheadMoved;
+            _transport.Dispose();
+            _cartPlayer.StopAll();
+            _activeStartedAt.Clear();
+            ClearMediaPauseTracking();
+        }
+        else
+        {
+            _transport.CueList.Cues = show.CueLists[0].Cues;
+            show.CueLists[0] = _transport.CueList;
+        }
+
         foreach (var row in _rowCache.Values)
         {
             row.Edited -= OnCueEdited;
@@ -1870,16 +1895,13 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
 
         _rowCache.Clear();
-        _activeStartedAt.Clear();
-        ClearMediaPauseTracking();
         _collapsedGroups.Clear();
         _collapsedSections.Clear();
         if (clearHistory)
         {
             InspectorExpansionState.Reset();
+            _copiedCue = null;
         }
-
-        _copiedCue = null;
 
         _show = show;
         _cueList = show.CueLists[0];
@@ -1887,9 +1909,17 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         _autosavePath = AutosavePathFor(showPath);
         _dirty = recovered;
         _autosavePending = recovered;
-        _transport = CreateTransport(_cueList);
+        if (clearHistory)
+        {
+            _transport = CreateTransport(_cueList);
+        }
+        else
+        {
+            _transport.NotifyCuesChanged();
+        }
+
         BuildRows();
-        BuildCart();
+        BuildCart(keepPlaying: !clearHistory);
         var (displayIndexes, displayNames) = ShowDisplayTargets.Collect(_show);
         _videoOutputs.WarmUp(displayIndexes, displayNames);
         _autosaveTimer.Stop();

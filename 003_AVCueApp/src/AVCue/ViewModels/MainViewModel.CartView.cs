@@ -315,6 +315,15 @@ public sealed class CartItemViewModel : ObservableObject
         _ = WatchAsync(_playback);
     }
 
+    /// <summary>Carries a voice that is still playing over from the tile this one replaces.</summary>
+    internal void TakePlayback(CartItemViewModel previous)
+    {
+        if (previous._playback is not { IsPlaying: true } playback) return;
+        previous._playback = null;
+        _playback = playback;
+        _ = WatchAsync(playback);
+    }
+
     private async Task WatchAsync(CartPlayback playback)
     {
         try

@@ -642,11 +642,11 @@ public sealed class CueListTransport : IDisposable
         lock (_sync)
         {
             if (_disposed) return;
-            _disposed = true;
         }
         Panic();
         lock (_sync)
         {
+            _disposed = true;
             _cueCts?.Dispose();
             _cueCts = null;
             _groupCts?.Dispose();
