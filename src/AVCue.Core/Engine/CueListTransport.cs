@@ -251,12 +251,12 @@ public sealed class CueListTransport : IDisposable
     {
         int index;
         List<Cue> chain;
-        Cue control;
+        Cue firstCue;
         Cue? loadStartCue;
         int generation;
         CancellationToken ct;
         CueStartGate gate;
-        (IMediaSession Session, bool VideoTransition)[] previousSessions;
+        (IMediaSession Session, bool IsAudioCue)[] previousSessions;
         CancellationTokenSource? previousCts;
         bool alreadyAtPlayhead;
         bool startedTransparentSkip = false;
@@ -281,12 +281,12 @@ public sealed class CueListTransport : IDisposable
                 return;
 
             chain = BuildChain(index);
-            control = chain[0];
+            firstCue = chain[0];
 
             // A volume cue adjusts the already-playing target without becoming the current
             // cue: the playhead moves past it and its pre-wait, change and post-wait run on
             // their own.
-            if (chain.Count == 1 && control is VolumeCue volume)
+            if (chain.Count == 1 && firstCue is VolumeCue volume)
             {
                 _nextIndex = NextPlayableIndex(index + 1);
                 _startCue = null;
@@ -304,10 +304,10 @@ public sealed class CueListTransport : IDisposable
             }
             else
             {
-                if (chain.Count == 1 && control is GotoCue gotoCue)
+                if (chain.Count == 1 && firstCue is GotoCue gotoCue)
                     transparentGoto = gotoCue;
 
-                if (chain.Count == 1 && control is StopCue stopCue && !string.IsNullOrEmpty(stopCue.TargetCueNumber))
+                if (chain.Count == 1 && firstCue is StopCue stopCue && !string.IsNullOrEmpty(stopCue.TargetCueNumber))
                     targetedStop = stopCue;
                 loadStartCue = _startCue;
                 _startCue = null;
@@ -348,9 +348,9 @@ public sealed class CueListTransport : IDisposable
             return;
         }
 
-        var transitionCue = loadStartCue ?? control;
+        var transitionCue = loadStartCue ?? firstCue;
         if (loadStartCue is null && transitionCue is GroupCue startGroup)
-            transitionCue = FirstPlayableCue(startGroup) ?? control;
+            transitionCue = FirstPlayableCue(startGroup) ?? firstCue;
         var fade = transitionCue.TransitionDuration;
         var transition = transitionCue.Transition;
         var soundTransition = ResolveSoundTransition(transitionCue);
@@ -362,8 +362,8 @@ public sealed class CueListTransport : IDisposable
         TimeSpan? leavePlayingEnd = null;
         foreach (var entry in previousSessions)
         {
-            var useVideoTransition = entry.VideoTransition;
-            if (!useVideoTransition && transition == CueTransition.LeavePlaying && entry.Session.HasAudio)
+            var isAudioCue = entry.IsAudioCue;
+            if (!isAudioCue && transition == CueTransition.LeavePlaying && entry.Session.HasAudio)
             {
                 leavePrevious.Add(entry.Session);
                 if (soundTransition is { } leaveSound)
@@ -383,8 +383,8 @@ public sealed class CueListTransport : IDisposable
                 continue;
             }
 
-            var itemTransition = useVideoTransition ? soundTransition : (CueTransition?)transition;
-            if (useVideoTransition && soundTransition is null)
+            var itemTransition = isAudioCue ? soundTransition : transition;
+            if (isAudioCue && soundTransition is null)
             {
                 leavePrevious.Add(entry.Session);
                 continue;
@@ -566,12 +566,12 @@ public sealed class CueListTransport : IDisposable
         return snapshot;
     }
 
-    private (IMediaSession Session, bool VideoTransition)[] TakePreviousSessions()
+    private (IMediaSession Session, bool IsAudioCue)[] TakePreviousSessions()
     {
         var snapshot = _sessions.Concat(_transitioning).ToArray();
         _sessions.Clear();
         _transitioning.Clear();
-        var tagged = new List<(IMediaSession Session, bool VideoTransition)>(snapshot.Length);
+        var tagged = new List<(IMediaSession Session, bool IsAudioCue)>(snapshot.Length);
         foreach (var session in snapshot)
         {
             Cue? cue = null;
@@ -893,8 +893,8 @@ public sealed class CueListTransport : IDisposable
         GroupCue? owner = null,
         Cue? startCue = null)
     {
-        Cue nextTransitionCueRef = null!;
-        TimeSpan nextLeadRef = default;
+        Cue ownerNextCue = null!;
+        TimeSpan ownerNextLead = default;
         var index = 0;
         CueStartGate? gate = firstGate;
         var startIndex = -1;
@@ -944,35 +944,35 @@ public sealed class CueListTransport : IDisposable
             if (index < cues.Count && batch[^1].ContinueMode == ContinueMode.Auto)
             {
                 nextIsGoto = cues[index] is GotoCue;
-                if (TryResolveNextTransition(cues[index], out var nextTransitionCue2, out var next) &&
-                    nextTransitionCue2.Transition is CueTransition.CrossFade or CueTransition.FadeOutIn &&
-                    nextTransitionCue2.TransitionDuration > TimeSpan.Zero)
+                if (TryResolveNextTransition(cues[index], out var resolvedCue, out var resolvedLead) &&
+                    resolvedCue.Transition is CueTransition.CrossFade or CueTransition.FadeOutIn &&
+                    resolvedCue.TransitionDuration > TimeSpan.Zero)
                 {
-                    nextTransition = nextTransitionCue2.Transition;
-                    nextFade = nextTransitionCue2.TransitionDuration;
-                    nextTransitionCue = nextTransitionCue2;
+                    nextTransition = resolvedCue.Transition;
+                    nextFade = resolvedCue.TransitionDuration;
+                    nextTransitionCue = resolvedCue;
                     nextLead = nextFade
-                        + (nextTransitionCue2.Transition == CueTransition.FadeOutIn
+                        + (resolvedCue.Transition == CueTransition.FadeOutIn
                             ? TimeSpan.FromMilliseconds(50)
                             : TimeSpan.Zero)
-                        + next;
+                        + resolvedLead;
                 }
             }
             else if (index >= cues.Count && owner is not null && owner.ContinueMode == ContinueMode.Auto)
             {
                 var ownerIndex = _cueList.Cues.IndexOf(owner);
                 var next = ownerIndex >= 0 ? NextPlayableIndex(ownerIndex + 1) : -1;
-                if (next >= 0 && next < _cueList.Cues.Count && TryResolveNextTransition(_cueList.Cues[next], out nextTransitionCueRef, out nextLeadRef) &&
-                    nextTransitionCueRef.Transition is CueTransition.CrossFade or CueTransition.FadeOutIn &&
-                    nextTransitionCueRef.TransitionDuration > TimeSpan.Zero)
+                if (next >= 0 && next < _cueList.Cues.Count && TryResolveNextTransition(_cueList.Cues[next], out ownerNextCue, out ownerNextLead) &&
+                    ownerNextCue.Transition is CueTransition.CrossFade or CueTransition.FadeOutIn &&
+                    ownerNextCue.TransitionDuration > TimeSpan.Zero)
                 {
-                    nextTransition = nextTransitionCueRef.Transition;
-                    nextFade = nextTransitionCueRef.TransitionDuration;
+                    nextTransition = ownerNextCue.Transition;
+                    nextFade = ownerNextCue.TransitionDuration;
                     nextLead = nextFade
-                        + (nextTransitionCueRef.Transition == CueTransition.FadeOutIn
+                        + (ownerNextCue.Transition == CueTransition.FadeOutIn
                             ? TimeSpan.FromMilliseconds(50)
                             : TimeSpan.Zero)
-                        + nextLeadRef;
+                        + ownerNextLead;
                     topLevelNextIndex = next;
                 }
             }
@@ -1056,7 +1056,7 @@ public sealed class CueListTransport : IDisposable
 
     private async Task<bool> MonitorGroupCrossFadeAsync(
         Cue control,
-        TimeSpan fade,
+        TimeSpan lead,
         int generation,
         CancellationToken ct)
     {
@@ -1070,7 +1070,7 @@ public sealed class CueListTransport : IDisposable
                     session.Duration is { } duration)
                 {
                     startTimestamp ??= _time.GetTimestamp();
-                    if (duration - _time.GetElapsedTime(startTimestamp.Value) <= fade)
+                    if (duration - _time.GetElapsedTime(startTimestamp.Value) <= lead)
                         return true;
                 }
             }
@@ -1356,11 +1356,11 @@ public sealed class CueListTransport : IDisposable
                 .ToArray();
         if (sessions.Length == 0) return;
 
-        var percent = Math.Clamp(volume.Volume, 0.0, 1.0);
+        var level = Math.Clamp(volume.Volume, 0.0, 1.0);
         var fade = volume.FadeDuration;
         foreach (var session in sessions)
         {
-            try { session.ChangeVolume(percent, fade); }
+            try { session.ChangeVolume(level, fade); }
             catch (Exception ex) { _log.LogWarning(ex, "Volume change failed for cue {Number}", target.Number); }
         }
         if (fade > TimeSpan.Zero)
@@ -1441,8 +1441,7 @@ public sealed class CueListTransport : IDisposable
             catch (Exception) { return; }
         }
 
-        var transition = next.Transition;
-        if (transition is not (CueTransition.CrossFade or CueTransition.FadeOutIn)) return;
+        if (next.Transition is not (CueTransition.CrossFade or CueTransition.FadeOutIn)) return;
         var fade = next.TransitionDuration;
         if (fade <= TimeSpan.Zero) return;
         transitionDelay += next.PreWait;
