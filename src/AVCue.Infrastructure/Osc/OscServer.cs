@@ -12,7 +12,7 @@ public sealed class OscServer : IDisposable
     private UdpClient? _client;
     private CancellationTokenSource? _cancellation;
     private Task? _receiveLoop;
-    private readonly ConcurrentDictionary<string, IPEndPoint> _clients = new(
+    private readonly ConcurrentDictionary<string, IPEndPoint> _controllers = new(
         StringComparer.Ordinal);
 
     public OscServer(ILogger<OscServer>? logger = null)
@@ -79,14 +79,14 @@ public sealed class OscServer : IDisposable
         catch (Exception) { }
 
         cancellation?.Dispose();
-        _clients.Clear();
+        _controllers.Clear();
     }
 
     /// <summary>Send state messages back to every controller that has spoken to us.</summary>
     public void Send(string address, params object[] arguments)
     {
         var data = OscCodec.Encode(address, arguments);
-        foreach (var endpoint in _clients.Values
+        foreach (var endpoint in _controllers.Values
             .Select(controller => FeedbackEndpoint(controller, FeedbackPort))
             .Distinct())
         {
@@ -129,7 +129,7 @@ public sealed class OscServer : IDisposable
                 if (!OscCodec.TryDecode(packet.Buffer, out var messages)) continue;
                 foreach (var message in messages)
                 {
-                    _clients[packet.RemoteEndPoint.ToString()] = packet.RemoteEndPoint;
+                    _controllers[packet.RemoteEndPoint.ToString()] = packet.RemoteEndPoint;
                     try { MessageReceived?.Invoke(this, new OscMessageEventArgs(message, packet.RemoteEndPoint)); }
                     catch (Exception ex)
                     {

@@ -26,9 +26,7 @@ public sealed class ShowFileService
         if ( !File.Exists( FullPath ) )
             throw new FileNotFoundException( $"Show file not found: {FullPath}", FullPath );
 
-        string Json = File.ReadAllText( FullPath, System.Text.Encoding.UTF8 );
-
-        Show Show = ShowJson.Deserialize( Json );
+        Show Show = ShowJson.Deserialize( File.ReadAllText( FullPath, System.Text.Encoding.UTF8 ) );
         if ( Show.FormatVersion > CurrentFormatVersion )
             throw new InvalidDataException( $"This show was saved by a newer AV-Cue (format {Show.FormatVersion}). " +
                 $"This build understands format {CurrentFormatVersion}." );
