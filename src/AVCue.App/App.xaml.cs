@@ -87,13 +87,13 @@ public partial class App : Application
 
         Core.Show.Show initialShow;
         string? initialPath;
-        bool starterShowPath;
+        bool recovered;
 
         if (options.UseSample)
         {
             initialShow = CreateGeneratedSample();
             initialPath = null;
-            starterShowPath = false;
+            recovered = false;
             log.LogInformation("Starting with the built-in sample show (--sample)");
         }
         else if (!string.IsNullOrWhiteSpace(options.ShowPath))
@@ -103,7 +103,7 @@ public partial class App : Application
             {
                 initialShow = showFiles.Load(path);
                 initialPath = path;
-                starterShowPath = false;
+                recovered = false;
                 log.LogInformation("Opened show from command line: {Path}", path);
             }
             catch (Exception ex)
@@ -111,25 +111,25 @@ public partial class App : Application
                 log.LogError(ex, "Could not open show from command line: {Path}", path);
                 initialShow = CreateGeneratedSample();
                 initialPath = null;
-                starterShowPath = false;
+                recovered = false;
             }
         }
         else
         {
-            (initialShow, initialPath, starterShowPath) = LoadStartupShow(showFiles, settings, settingsStore, log);
+            (initialShow, initialPath, recovered) = LoadStartupShow(showFiles, settings, settingsStore, log);
         }
 
         // Build the output windows early, before the operator window needs them.
         var displayTargets = AVCue.App.Video.ShowDisplayTargets.Collect(initialShow);
 
-        _videoRouter.WarmUp(displayTargets.Item1, displayTargets.Item2);
+        _videoRouter.WarmUp(displayTargets.AllSecondary, displayTargets.Specific);
 
         MainWindow window = new()
         {
             DataContext = new MainViewModel(
                 initialShow,
                 initialPath,
-                starterShowPath,
+                recovered,
                 mediaSource,
                 catalog,
                 displayCatalog,
@@ -178,7 +178,7 @@ public partial class App : Application
     /// unsaved untitled show; otherwise the bundled sample show if it has been laid out next to
     /// the app; only with none of those, or when none can be loaded, the generated sample show.
     /// </summary>
-    private static (Core.Show.Show Show, string? Path, bool FromStarterShowPath) LoadStartupShow(
+    private static (Core.Show.Show Show, string? Path, bool Recovered) LoadStartupShow(
         ShowFileService showFiles,
         AppSettings settings,
         AppSettingsStore settingsStore,

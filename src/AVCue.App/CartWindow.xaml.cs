@@ -305,7 +305,6 @@ public partial class CartWindow : Window
         {
             element = child;
         }
-        var transform = element.TransformToAncestor(OverridesList);
-        return transform.TransformBounds(new Rect(element.RenderSize));
+        return element.TransformToAncestor(OverridesList).TransformBounds(new Rect(element.RenderSize));
     }
 }

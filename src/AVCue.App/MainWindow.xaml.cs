@@ -373,7 +373,7 @@ public partial class MainWindow : Window
             case nameof(CueRowViewModel.Name): field = CueSortField.Name; return true;
             case nameof(CueRowViewModel.PreWaitSeconds): field = CueSortField.PreWait; return true;
             case nameof(CueRowViewModel.PostWaitSeconds): field = CueSortField.PostWait; return true;
-            case "ContinueMode": field = CueSortField.Continue; return true;
+            case nameof(CueRowViewModel.ContinueMode): field = CueSortField.Continue; return true;
             default: field = default; return false;
         }
     }
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        CueRowViewModel? clicked = (FindAncestor<DataGridRow>(source) as FrameworkElement)?.DataContext as CueRowViewModel;
+        CueRowViewModel? clicked = FindAncestor<DataGridRow>(source)?.DataContext as CueRowViewModel;
 
         _cueDragSource = clicked;
         _cueDragStart = e.GetPosition(null);
@@ -758,14 +758,12 @@ public partial class MainWindow : Window
     // drag will land.
     private double GetRowTop(DataGridRow row)
     {
-        Point location = row.TranslatePoint(new Point(0, 0), CueGrid);
-        return location.Y;
+        return row.TranslatePoint(new Point(0, 0), CueGrid).Y;
     }
 
     private double GetRowBottom(DataGridRow row)
     {
-        Point location = row.TranslatePoint(new Point(0, row.ActualHeight), CueGrid);
-        return location.Y;
+        return row.TranslatePoint(new Point(0, row.ActualHeight), CueGrid).Y;
     }
 
     private void HideDropIndicator()
@@ -779,7 +777,7 @@ public partial class MainWindow : Window
     private static CueRowViewModel? ResolveDropTarget(DragEventArgs e, out CueDropPosition position)
     {
         DataGridRow? row = FindAncestor<DataGridRow>(e.OriginalSource as DependencyObject);
-        CueRowViewModel? target = (row as FrameworkElement)?.DataContext as CueRowViewModel;
+        CueRowViewModel? target = row?.DataContext as CueRowViewModel;
         if (target is null)
         {
             position = CueDropPosition.After;

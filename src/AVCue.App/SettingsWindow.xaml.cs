@@ -147,7 +147,7 @@ public partial class SettingsWindow : Window
     {
         if (!Dispatcher.CheckAccess())
         {
-            Dispatcher.BeginInvoke((System.Action)RefreshRegistrationPanel);
+            Dispatcher.BeginInvoke(RefreshRegistrationPanel);
             return;
         }
         RefreshRegistrationPanel();
@@ -378,7 +378,7 @@ public partial class SettingsWindow : Window
     {
         if (!Dispatcher.CheckAccess())
         {
-            Dispatcher.BeginInvoke((System.Action)RefreshOscStatus);
+            Dispatcher.BeginInvoke(RefreshOscStatus);
             return;
         }
         RefreshOscStatus();

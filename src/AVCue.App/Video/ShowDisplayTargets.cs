@@ -13,17 +13,17 @@ internal static class ShowDisplayTargets
     /// <see cref="IDisplayCue.DisplayIds"/> (default secondary routing), and the
     /// specific display ids that cues route to.
     /// </summary>
-    public static (bool FirstSecondary, HashSet<string> Specific) Collect(Show show)
+    public static (bool AllSecondary, HashSet<string> Specific) Collect(Show show)
     {
         ArgumentNullException.ThrowIfNull(show);
         var specific = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var firstSecondary = false;
+        var allSecondary = false;
         foreach (var cue in Enumerate(show))
         {
             if (cue is not IDisplayCue d) continue;
             if (d.DisplayIds.Count == 0)
             {
-                firstSecondary = true;
+                allSecondary = true;
             }
             else
             {
@@ -34,7 +34,7 @@ internal static class ShowDisplayTargets
             }
         }
 
-        return (firstSecondary, specific);
+        return (allSecondary, specific);
     }
 
     private static IEnumerable<Cue> Enumerate(Show show)

@@ -256,7 +256,7 @@ internal sealed class VideoOutputWindow : IVideoOutput
             _host.Clear();
         }
         if (_window.Dispatcher.CheckAccess()) _window.Close();
-        else _window.Dispatcher.BeginInvoke(new Action(_window.Close));
+        else _window.Dispatcher.BeginInvoke(_window.Close);
     }
 
     private void Present(Session session, VideoFrame frame)

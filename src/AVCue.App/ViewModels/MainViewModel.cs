@@ -1920,8 +1920,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         BuildRows();
         BuildCart(keepPlaying: !clearHistory);
-        var (displayIndexes, displayNames) = ShowDisplayTargets.Collect(_show);
-        _videoOutputs.WarmUp(displayIndexes, displayNames);
+        var (allSecondary, displayIds) = ShowDisplayTargets.Collect(_show);
+        _videoOutputs.WarmUp(allSecondary, displayIds);
         _autosaveTimer.Stop();
         if (recovered)
         {
@@ -2669,8 +2669,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         _displays.Refresh();
         _videoOutputs.Refresh();
-        var (displayIndexes, displayNames) = ShowDisplayTargets.Collect(_show);
-        _videoOutputs.WarmUp(displayIndexes, displayNames);
+        var (allSecondary, displayIds) = ShowDisplayTargets.Collect(_show);
+        _videoOutputs.WarmUp(allSecondary, displayIds);
         RebuildDisplayList();
         foreach (var row in Cues)
         {
