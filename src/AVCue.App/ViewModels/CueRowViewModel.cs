@@ -1152,14 +1152,14 @@ public sealed class CueRowViewModel : ObservableObject
             if (current is { } c && Math.Abs(c - clamped) < 0.0001)
                 return;
 
-            TimeSpan? value2 = clamped > 0 ? TimeSpan.FromSeconds(clamped) : null;
+            TimeSpan? endAt = clamped > 0 ? TimeSpan.FromSeconds(clamped) : null;
             switch (Model)
             {
                 case AudioCue audio:
-                    audio.EndAt = value2;
+                    audio.EndAt = endAt;
                     break;
                 case VideoCue video:
-                    video.EndAt = value2;
+                    video.EndAt = endAt;
                     break;
                 default:
                     return;
@@ -1224,13 +1224,7 @@ public sealed class CueRowViewModel : ObservableObject
     {
         // Loop playback must stop at the cue's out point and restart at its in
         // point rather than running to the end of the file and wrapping there.
-        var loops = Model switch
-        {
-            AudioCue { Loop: true } => true,
-            VideoCue { Loop: true } => true,
-            _ => false
-        };
-        if (!loops)
+        if (!IsLooping)
             return seconds;
 
         var inPoint = TransportInPointSeconds;
@@ -1464,9 +1458,8 @@ public sealed class CueRowViewModel : ObservableObject
         var cancellation = new CancellationTokenSource();
         _previewCts = cancellation;
         PreviewStatus = "Loading preview...";
-        var path = video.FilePath;
         var at = TimeSpan.FromSeconds(Math.Max(0d, position));
-        _ = LoadPreviewCoreAsync(path, at, cancellation);
+        _ = LoadPreviewCoreAsync(video.FilePath, at, cancellation);
     }
 
     private async Task LoadImagePreviewAsync(string path, CancellationTokenSource cancellation)

@@ -832,8 +832,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private void OnOscMessage(object sender, OscMessageEventArgs e)
     {
-        _ = _dispatcher.BeginInvoke(new Action(() =>
-            HandleOscMessage(e.Message, e.RemoteEndPoint)));
+        _ = _dispatcher.BeginInvoke(() =>
+            HandleOscMessage(e.Message, e.RemoteEndPoint));
     }
 
     private void HandleOscMessage(OscMessage message, IPEndPoint sender)
@@ -2270,9 +2270,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             return true;
         }
 
-        var answer = MessageBox.Show("This show has unsaved changes. Continue to " + action + "?",
-            "AV-Cue", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-        return answer == MessageBoxResult.Yes;
+        return MessageBox.Show("This show has unsaved changes. Continue to " + action + "?",
+            "AV-Cue", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
     }
 
     private void Quit()
@@ -2851,15 +2850,13 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private string NextNumber()
     {
-        var nextValue = HighestCueNumber() + 10;
-        return nextValue.ToString("0.##");
+        return (HighestCueNumber() + 10).ToString("0.##");
     }
 
     private string NextPasteNumber()
     {
         var highest = HighestCueNumber();
-        var nextValue = Math.Floor(highest / 10) * 10 + 10;
-        return nextValue.ToString("0.##");
+        return (Math.Floor(highest / 10) * 10 + 10).ToString("0.##");
     }
 
     private double HighestCueNumber()

@@ -343,7 +343,7 @@ public sealed class CartItemViewModel : ObservableObject
         {
             try
             {
-                dispatcher.BeginInvoke(new Action(Apply));
+                dispatcher.BeginInvoke(Apply);
             }
             catch (Exception)
             {
