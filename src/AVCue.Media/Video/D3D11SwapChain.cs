@@ -525,12 +525,12 @@ public sealed class D3D11SwapChain : IDisposable
             return;
         }
 
-        int rotated = rotation is 90 or 270 ? frameHeight : frameWidth;
+        int rotatedWidth = rotation is 90 or 270 ? frameHeight : frameWidth;
         int rotatedHeight = rotation is 90 or 270 ? frameWidth : frameHeight;
         double scale = scalingMode == VideoScalingMode.Crop
-            ? Math.Max(_width / (double)rotated, _height / (double)rotatedHeight)
-            : Math.Min(_width / (double)rotated, _height / (double)rotatedHeight);
-        float drawWidth = (float)(rotated * scale);
+            ? Math.Max(_width / (double)rotatedWidth, _height / (double)rotatedHeight)
+            : Math.Min(_width / (double)rotatedWidth, _height / (double)rotatedHeight);
+        float drawWidth = (float)(rotatedWidth * scale);
         float drawHeight = (float)(rotatedHeight * scale);
         float x = (_width - drawWidth) / 2f;
         float y = (_height - drawHeight) / 2f;

@@ -224,8 +224,8 @@ internal sealed class FfmpegStream : IDisposable
             var raw = new int_array9();
             int* values = (int*)&raw;
 
-            for (int column = 0; column < 9; column++)
-                values[column] = Marshal.ReadInt32((nint)sideData.data, column * sizeof(int));
+            for (int element = 0; element < 9; element++)
+                values[element] = Marshal.ReadInt32((nint)sideData.data, element * sizeof(int));
 
             double degrees = ffmpeg.av_display_rotation_get(ref raw);
             int quarters = (int)Math.Round(degrees / 90.0);

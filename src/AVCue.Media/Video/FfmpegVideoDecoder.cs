@@ -111,8 +111,7 @@ internal sealed unsafe class FfmpegVideoDecoder : IDisposable
             if (_stream.Duration > TimeSpan.Zero && target > _stream.Duration)
                 target = _stream.Duration;
 
-            var workerCts = _workerCts;
-            workerCts?.Cancel();
+            _workerCts?.Cancel();
             try
             {
                 if (_worker != null && !_worker.Wait(TimeSpan.FromSeconds(1)))

@@ -4,7 +4,7 @@ namespace AVCue.Media.Video;
 
 /// <summary>One real hardware adapter that can open a video window.</summary>
 /// <param name="Luid">
-/// DXGI's locally-unique id, the same value an SDL output exposes as its adapter name.
+/// DXGI's locally-unique id, the value the app stores as its GPU setting and opens the device by.
 /// </param>
 public sealed record GpuAdapterInfo(long Luid, string Name, long DedicatedVideoMemory);
 
@@ -36,7 +36,7 @@ public static class GpuCatalog
                     var d = adapter.Description1;
                     if ((d.Flags & AdapterFlags.Software) != 0) continue;
                     var info = new GpuAdapterInfo(
-                        (long)d.Luid, d.Description, (long)d.DedicatedVideoMemory.Value.ToUInt64());
+                        d.Luid, d.Description, (long)d.DedicatedVideoMemory.Value.ToUInt64());
                     var identity = $"{d.VendorId:X4}:{d.DeviceId:X4}:{d.SubsystemId:X8}" +
                                    $":{d.Revision:X2}:{d.Description}:{info.Luid:X16}";
                     var count = CountOutputs(adapter);

@@ -1,8 +1,8 @@
 namespace AVCue.Media.Video;
 
 /// <summary>
-/// The small audio surface video needs. <see cref="NAudioAudioSession"/> implements it for files;
-/// <see cref="ExternalVideoAudioOutput"/> covers tracks routed through ProAudio or a Core Audio device.
+/// The small audio surface video needs. <see cref="Audio.VideoAudioOutput"/> implements it, playing
+/// the video file's own audio on one or more WASAPI output devices.
 /// </summary>
 internal interface IVideoAudioOutput : IDisposable
 {
