@@ -153,8 +153,12 @@ public sealed class CartPlayer : IAsyncDisposable
                        children[^1].ContinueMode == ContinueMode.Simultaneous);
 
                 currentGate ??= new CueStartGate(children.Sum(cue => CueTree.CountMediaCues(cue)), _time);
-                await Task.WhenAll(children.Select(cue =>
-                    RunCueAsync(cue, currentGate, playback, linked.Token))).ConfigureAwait(false);
+                // The first child to fail cancels its siblings at once, not after they end.
+                await Task.WhenAll(children.Select(async cue =>
+                {
+                    try { await RunCueAsync(cue, currentGate, playback, linked.Token).ConfigureAwait(false); }
+                    catch { linked.Cancel(); throw; }
+                })).ConfigureAwait(false);
                 currentGate = null;
             }
         }

@@ -1061,6 +1061,7 @@ public sealed class CueListTransport : IDisposable
         CancellationToken ct)
     {
         long? startTimestamp = null;
+        TimeSpan? startPosition = null;
         while (!ct.IsCancellationRequested)
         {
             if (generation != _generation) return false;
@@ -1070,7 +1071,12 @@ public sealed class CueListTransport : IDisposable
                     session.Duration is { } duration)
                 {
                     startTimestamp ??= _time.GetTimestamp();
-                    if (duration - _time.GetElapsedTime(startTimestamp.Value) <= lead)
+                    startPosition ??= session.Position;
+                    // Media that can pause keeps its own clock, so a pause or seek moves the cross-fade with it.
+                    var played = session.CanPause
+                        ? session.Position - startPosition.Value
+                        : _time.GetElapsedTime(startTimestamp.Value);
+                    if (duration - played <= lead)
                         return true;
                 }
             }

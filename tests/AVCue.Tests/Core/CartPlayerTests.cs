@@ -40,6 +40,21 @@ public sealed class CartPlayerTests
     }
 
     [Fact]
+    public async Task AGroupChildThatFailsStopsItsSimultaneousSiblings()
+    {
+        await using var cart = new CartPlayer(_media);
+        var sibling = new AudioCue { Number = "1.1", ContinueMode = ContinueMode.Simultaneous };
+        var missing = new AudioCue { Number = "1.2", PreWait = TimeSpan.FromMilliseconds(20) };
+        _media.Missing.Add(missing);
+
+        var playback = cart.Play(new GroupCue { Number = "1", Children = [sibling, missing] });
+
+        await playback.Completion.WaitAsync(Timeout);
+        Assert.Equal("Media file not found.", playback.Error);
+        Assert.True(_media.For(sibling).Finished);
+    }
+
+    [Fact]
     public async Task StopAllStopsEveryVoice()
     {
         await using var cart = new CartPlayer(_media);

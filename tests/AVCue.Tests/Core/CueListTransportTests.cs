@@ -62,6 +62,22 @@ public sealed class CueListTransportTests
         Assert.Equal([first, second], _media.Sessions.Select(session => session.Cue));
     }
 
+    [Fact]
+    public async Task PausedMediaHoldsBackTheCrossFadeToTheGroupsNextChild()
+    {
+        _media.Duration = TimeSpan.FromSeconds(1);
+        var first = Audio("1.1", ContinueMode.Auto);
+        var next = new AudioCue { Number = "1.2", Transition = CueTransition.CrossFade, TransitionDuration = TimeSpan.FromMilliseconds(900) };
+        using var transport = Transport(new GroupCue { Number = "1", Children = [first, next] }, Audio("2"));
+        transport.Go();
+        await Poll.Until(() => _media.Sessions is [{ Playing: true }]);
+
+        transport.PauseMedia();
+        await Task.Delay(300);
+
+        Assert.Equal([first], _media.Sessions.Select(session => session.Cue));
+    }
+
     [Theory]
     [InlineData("panic", 1)]
     [InlineData("reset", 0)]
