@@ -205,7 +205,7 @@ internal sealed class VideoAudioOutput : IVideoAudioOutput
                 return;
             }
 
-            _pausedPosition = ReadPositionLocked();
+            _pausedPosition = _attached ? ReadPositionLocked() : TimeSpan.Zero;
             _paused = true;
         }
 

@@ -34,7 +34,12 @@ public static class WaveformReader
         return Task.Run(() =>
         {
             var waveform = Load(filePath, buckets, cancellationToken);
-            Cache[key] = waveform;
+            // A failed or empty read may succeed later, so only a real waveform is kept.
+            if (waveform.Peaks.Length > 0)
+            {
+                Cache[key] = waveform;
+            }
+
             return waveform;
         }, cancellationToken);
     }

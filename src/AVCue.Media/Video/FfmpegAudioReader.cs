@@ -293,10 +293,13 @@ internal sealed partial class FfmpegAudioReader : ISampleProvider, IDisposable
     private void Restart()
     {
         _stream.Seek(_startAt);
+        _pendingStart = 0;
+        _pendingCount = 0;
         _discardUntil = _startAt;
         _position = _startAt;
         _draining = false;
         _finished = false;
+        ResetResampler();
     }
 
     private void Append(float[] source, int count)
