@@ -37,6 +37,7 @@ public partial class CartWindow : Window
             if (_capturingKey)
             {
                 _capturingKey = false;
+                CaptureKeyButton.Content = "Set key";
                 e.Handled = true;
                 return;
             }

@@ -506,7 +506,7 @@ internal sealed class VideoOutputWindow : IVideoOutput
         _outgoingIsSnapshot = false;
         _host.EndCrossFade();
 
-        if (_incoming is not null) _host.SetLayerOpacity(_incoming.Layer, 1f);
+        if (_incoming is not null) _host.SetLayerOpacity(_incoming.Layer, _incoming.Opacity);
         _incoming = null;
         ReleasePendingLayersLocked();
     }

@@ -127,6 +127,7 @@ public sealed class CartItemViewModel : ObservableObject
     private readonly Action<string> _report;
     private readonly Action _edited;
     private AVCue.Core.Engine.CartPlayback? _playback;
+    private string? _error;
     private bool _isSelected;
 
     public CartItemViewModel(
@@ -242,7 +243,8 @@ public sealed class CartItemViewModel : ObservableObject
 
     public bool IsPlaying => _playback?.IsPlaying == true;
 
-    public string? Error => _playback?.Error;
+    /// <summary>The playing voice's failure, else the last voice's, kept until the tile fires again.</summary>
+    public string? Error => _playback is { } playback ? playback.Error : _error;
 
     public bool HasError => !string.IsNullOrEmpty(Error);
 
@@ -335,9 +337,10 @@ public sealed class CartItemViewModel : ObservableObject
             // The playback's Error carries the message; completion rarely faults.
         }
 
-        if (_playback != playback) return; // a newer Fire replaced this one
+        // Only a voice that is still this tile's is cleared; a newer Fire replaced any other.
+        if (Interlocked.CompareExchange(ref _playback, null, playback) != playback) return;
 
-        _playback = null;
+        _error = playback.Error;
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher is not null && !dispatcher.CheckAccess())
         {

@@ -72,6 +72,7 @@ public sealed class CueRowViewModel : ObservableObject
                 return;
             Model.Number = value;
             OnPropertyChanged();
+            OnPropertyChanged(nameof(TransportCueLabel));
             MarkEdited();
         }
     }
@@ -87,6 +88,7 @@ public sealed class CueRowViewModel : ObservableObject
             OnPropertyChanged();
             OnPropertyChanged(nameof(DisplayName));
             OnPropertyChanged(nameof(Details));
+            OnPropertyChanged(nameof(TransportCueLabel));
             MarkEdited();
         }
     }

@@ -1686,11 +1686,16 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         item.Stop();
         var cue = CreateMediaCue(path);
+        // The same kind of media keeps every setting of the override; only its file changes.
+        if (cue.GetType() == item.Model.GetType()) cue = ShowJson.CloneCue(item.Model);
         cue.Id = item.Model.Id;
         cue.Number = item.Model.Number;
         cue.Name = item.Model.Name;
+        cue.OverrideKey = item.Model.OverrideKey;
+        cue.OscId = item.Model.OscId;
         _show.Cart[index] = cue;
         var replacement = CreateCartItem(cue);
+        replacement.Inspector.FilePath = path;
         CartItems[index] = replacement;
         if (SelectedCartItem == item)
         {
@@ -2749,6 +2754,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         cue.Number = NextPasteNumber();
         parent.Insert(index + 1, cue);
+        // A pasted group's numbered children follow it, so none repeats an original's number.
+        foreach (var child in CueTreeEditor.Flatten([cue]).Skip(1).Where(child => !string.IsNullOrWhiteSpace(child.Number)))
+        {
+            child.Number = NextPasteNumber();
+        }
         _transport.NotifyCuesChanged();
         MarkDirty();
         BuildRows();
